@@ -14,6 +14,15 @@ using System.Text.Json.Nodes;
 
 namespace TelleVio.Core;
 
+/// <summary>One item of a playlist, as the engine's flat listing gives it.</summary>
+public class Entry
+{
+    public string Url = "";
+    public string Title = "";
+    public string Id = "";
+    public double Duration;
+}
+
 /// <summary>What a URL points at: one video or a whole playlist.</summary>
 public class MediaInfo
 {
