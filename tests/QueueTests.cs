@@ -148,6 +148,18 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task AJobSavedWhileFinishingStartsAgainAfterARestart()
+    {
+        await Site.Ready();
+        var saved = new DownloadJob { Url = Site.Url("clip.mp4"), State = JobState.Processing };
+        File.WriteAllText(AppPaths.QueueFile, System.Text.Json.JsonSerializer.Serialize(new[] { saved }));
+        var q = new DownloadQueue();
+        Assert.Equal(JobState.Queued, q.Jobs.Single().State);
+        Assert.Equal(0, q.RunningCount);   // it holds no download slot
+        q.Remove(q.Jobs.Single());
+    }
+
+    [Fact]
     public async Task AFailedLinkIsExplainedCountedAndReported()
     {
         var q = await NewQueue();

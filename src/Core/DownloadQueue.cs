@@ -241,8 +241,8 @@ public class DownloadQueue
             var saved = JsonSerializer.Deserialize<List<DownloadJob>>(File.ReadAllText(AppPaths.QueueFile)) ?? new();
             foreach (var j in saved)
             {
-                // Saved jobs that were mid-run are put back to Queued.
-                if (j.State is JobState.Running or JobState.Resolving) j.State = JobState.Queued; // was in progress when we closed
+                // Saved jobs that were mid-run (finishing included) are put back to Queued.
+                if (j.State is JobState.Running or JobState.Resolving or JobState.Processing) j.State = JobState.Queued; // was in progress when we closed
                 Hook(j);
                 Jobs.Add(j);
             }
