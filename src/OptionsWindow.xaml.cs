@@ -219,7 +219,8 @@ public partial class OptionsWindow : Window
             if (heights.Count == 0) items.Add(("0", "Best available", "Whatever the site offers", false));
             ContainerRow.Visibility = Visibility.Visible;
             DjCheck.Visibility = Visibility.Collapsed;
-            if (SubsCheck.Visibility != Visibility.Collapsed || _info.IsPlaylist) SubsCheck.Visibility = Visibility.Visible;
+            if (_info.SubLangs.Count > 0 || _info.IsPlaylist) SubsCheck.Visibility = Visibility.Visible;
+            if (SubsCheck.IsChecked == true) SubLangs.Visibility = Visibility.Visible;
         }
         else
         {

@@ -1118,8 +1118,10 @@ public partial class MainWindow : Window
         if (!up) { Ui.Say(this, "Couldn't reach the ELLENIA server. Check your internet.", "TelleVio"); return; }
         if (Updater.Available() != null) { NavDownloads.IsChecked = true; CheckAppUpdate(); }
         else Ui.Say(this, $"You have the latest version ({Server.AppVersion}).", "TelleVio");
-        // This engine check is non-quiet, so its progress banner shows whenever an update runs.
+        // This engine check is non-quiet, so its progress banner shows whenever an update runs;
+        // the app update's banner, which it replaced, is put back afterwards.
         if (!_q.EngineBusy) await EnsureEngine();
+        CheckAppUpdate();
         RefreshAbout();
     }
     void OpenData_Click(object sender, RoutedEventArgs e) => Ui.Open(AppPaths.DataDir);
@@ -1224,7 +1226,7 @@ public partial class MainWindow : Window
         {
             var counts = s.Day(d);
             var col = new DockPanel { Margin = new Thickness(5, 0, 5, 0), LastChildFill = false };
-            var label = new TextBlock { Text = d == DateTime.Today ? "Today" : d.ToString("ddd").Substring(0, 2) + " " + d.Day, FontSize = 10.5,
+            var label = new TextBlock { Text = d == DateTime.Today ? "Today" : string.Concat(d.ToString("ddd").Take(2)) + " " + d.Day, FontSize = 10.5,
                 Foreground = d == DateTime.Today ? B("Text") : B("Muted"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
             DockPanel.SetDock(label, Dock.Bottom);
             col.Children.Add(label);

@@ -38,6 +38,25 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task AFailedLinkIsExplainedCountedAndReported()
+    {
+        var q = await NewQueue();
+        var reports = Path.Combine(Site.Dir, "reports.jsonl");
+        var j = q.Add(Site.Url("missing.mp4"), "", "generic", "", new JobOptions { Folder = S.VideoFolder });
+        await Site.Until(() => j.State == JobState.Failed && Stats.Current.FailReasons.ContainsKey("Removed or wrong link"));
+        Assert.Equal(Errors.Friendly("HTTP Error 404"), j.Error);
+        Assert.True(j.CanResume);
+
+        q.Shutdown();
+        await Site.Until(() => File.Exists(reports) && File.ReadAllText(reports).Contains("unavailable"), 20);
+        var sent = System.Text.Json.Nodes.JsonNode.Parse(File.ReadLines(reports).Last())!;
+        Assert.Equal("generic", (string?)sent["reports"]![0]!["site"]);
+        Assert.False((bool)sent["reports"]![0]!["ok"]!);
+        Assert.Equal(Engine.YtDlpVersion, (string?)sent["engine"]);
+        q.Remove(j);
+    }
+
+    [Fact]
     public async Task OneClickDownloadLandsInTheVideoFolderAndLibrary()
     {
         var q = await NewQueue();
@@ -53,6 +72,14 @@ public class QueueTests
         Assert.Equal("MP4 · 1080p", q.History[0].Label);
         Assert.Equal(used + 1, License.UsedToday);
         Assert.Equal(today + 1, Stats.Current.Day(DateTime.Today)[0]);
+
+        // A folder of the same name refuses the video: it stays where it was made, not lost.
+        var blocked = Path.Combine(Site.Root, "blocked");
+        Directory.CreateDirectory(Path.Combine(blocked, "clip.mp4"));
+        opts = JobOptions.FromPreset(S.OneClickPreset);
+        opts.Folder = blocked;
+        var k = await Finish(q, q.Add(info.Url, info.Title, info.Site, info.Thumbnail, opts));
+        Assert.True(File.Exists(k.FilePath));
     }
 
     [Fact]
@@ -157,25 +184,6 @@ public class QueueTests
         Assert.Equal(JobState.Queued, q.Jobs.Single().State);
         Assert.Equal(0, q.RunningCount);   // it holds no download slot
         q.Remove(q.Jobs.Single());
-    }
-
-    [Fact]
-    public async Task AFailedLinkIsExplainedCountedAndReported()
-    {
-        var q = await NewQueue();
-        var reports = Path.Combine(Site.Dir, "reports.jsonl");
-        var j = q.Add(Site.Url("missing.mp4"), "", "generic", "", new JobOptions { Folder = S.VideoFolder });
-        await Site.Until(() => j.State == JobState.Failed && Stats.Current.FailReasons.ContainsKey("Removed or wrong link"));
-        Assert.Equal(Errors.Friendly("HTTP Error 404"), j.Error);
-        Assert.True(j.CanResume);
-
-        q.Shutdown();
-        await Site.Until(() => File.Exists(reports) && File.ReadAllText(reports).Contains("unavailable"), 20);
-        var sent = System.Text.Json.Nodes.JsonNode.Parse(File.ReadLines(reports).Last())!;
-        Assert.Equal("generic", (string?)sent["reports"]![0]!["site"]);
-        Assert.False((bool)sent["reports"]![0]!["ok"]!);
-        Assert.Equal(Engine.YtDlpVersion, (string?)sent["engine"]);
-        q.Remove(j);
     }
 
     [Fact]

@@ -130,6 +130,11 @@ public class JobTests
         Assert.Equal(JobState.Processing, j.State);
         j.OnLine("SDLRFILE|/tmp/a b.mp4 ");
         Assert.Equal("/tmp/a b.mp4", j.FilePath);
+        j.OnLine("SDLR|downloading|1|2000000000000|NA|1|1999999999999");
+        Assert.Equal("", j.EtaText);   // beyond what a TimeSpan holds
+        j.Stop(JobState.Paused);
+        j.OnLine("SDLR|downloading|100|100|NA|10|0");   // still in the pipe when paused
+        Assert.Equal(JobState.Paused, j.State);
     }
 
     [Fact]

@@ -61,8 +61,8 @@ public static class Quality
 
     public static string Eta(double sec)
     {
-        // Zero, negative or NaN show nothing.
-        if (sec <= 0 || double.IsNaN(sec)) return "";
+        // Zero, negative, NaN, or more than a TimeSpan holds (such as infinity) show nothing.
+        if (sec <= 0 || double.IsNaN(sec) || sec >= TimeSpan.MaxValue.TotalSeconds) return "";
         var t = TimeSpan.FromSeconds(sec);
         // 3725 s gives "1 h 2 min left"; 75 s gives "1 min 15 sec left"; 42 s gives "42 sec left".
         if (t.TotalHours >= 1) return $"{(int)t.TotalHours} h {t.Minutes} min left";
