@@ -1114,8 +1114,8 @@ public partial class MainWindow : Window
     {
         // The refresh must succeed before Updater.Available is consulted; a found update moves to
         // the Downloads page, where CheckAppUpdate puts up its banner.
-        var up = await Manifest.Refresh();
-        if (!up) { Ui.Say(this, "Couldn't reach the ELLENIA server. Check your internet.", "TelleVio"); return; }
+        var ok = await Manifest.Refresh();
+        if (!ok) { Ui.Say(this, "Couldn't reach the ELLENIA server. Check your internet.", "TelleVio"); return; }
         if (Updater.Available() != null) { NavDownloads.IsChecked = true; CheckAppUpdate(); }
         else Ui.Say(this, $"You have the latest version ({Server.AppVersion}).", "TelleVio");
         // This engine check is non-quiet, so its progress banner shows whenever an update runs;
